@@ -52,8 +52,9 @@ namespace PilotFilesListener
                 }
 
                 // The operation is created only after the file matched, so every reported
-                // operation has a real source file.
-                var operation = _operationManager.CreateOperation(file.CreatorId, file.Name, change.New.Id);
+                // operation has a real source file. It takes the task's id, by which an external
+                // cancel finds it.
+                var operation = _operationManager.CreateOperation(file.CreatorId, file.Name, change.New.Id, changesetDataIdentity);
                 operation.ChangeStatus(ServerOperationStatus.Preparation);
 
                 try
@@ -82,7 +83,7 @@ namespace PilotFilesListener
                             // Reads the status from the manager rather than the local builder,
                             // because a cancel request arrives through the manager while
                             // conversion runs.
-                            if (_operationManager.GetOperation(operation.GetOperationId()).Status == ServerOperationStatus.Cancelling)
+                            if (_operationManager.GetOperation(operation.GetOperationId()).Status == ServerOperationStatus.Canceling)
                             {
                                 operation.ChangeStatus(ServerOperationStatus.CancelTaskExecution);
                                 return;

@@ -106,7 +106,7 @@ namespace PilotFilesListener
             // This API has no callback, so it can send notifications without receiving changesets.
             var fakeApi = _client.GetServerApi(null);
             var externalTaskApi = _client.GetExternalTasksAsyncApi();
-            fakeApi.OpenDatabase();
+            var databaseInfo = fakeApi.OpenDatabase();
             var callback = new ServerCallback();
 
             // Operation progress reported through this proxy is forwarded to clients as a custom
@@ -114,7 +114,7 @@ namespace PilotFilesListener
             var operationCallback = CallUtility.CreateCallProxy<IBimOperationsCallback>(data =>
                 fakeApi.SendCustomNotification(CallUtility.GetCallbackName<IBimOperationsCallback>(), data));
 
-            var operationsManager = _operationManagerFactory.CreateOperationsManager(operationCallback);
+            var operationsManager = _operationManagerFactory.CreateOperationsManager(databaseInfo, operationCallback);
             var serverApi = _client.GetServerApi(callback);
             var fileArchiveApi = _client.GetFileArchiveApi();
 

@@ -29,9 +29,9 @@ namespace PilotFilesListener
 
         public bool CanProcessChange(INChange change)
         {
-            // With All, every change passes; otherwise the object must carry the auto-processing
-            // attribute.
-            if (_sourceFilesProcessingType == SourceFilesProcessingType.All)
+            // With Automatic, every change passes; otherwise the object must carry the
+            // auto-processing attribute.
+            if (_sourceFilesProcessingType == SourceFilesProcessingType.Automatic)
             {
                 return true;
             }

@@ -17,19 +17,6 @@ namespace PilotFilesListener
         void Disconnect();
     }
 
-    /// <summary>
-    /// Carries the state the connection moved to.
-    /// </summary>
-    public class ConnectionStateEventArgs : EventArgs
-    {
-        public ConnectionStateEventArgs(ConnectionState state)
-        {
-            State = state;
-        }
-
-        public ConnectionState State { get; }
-    }
-
     public enum ConnectionState
     {
         Connecting,

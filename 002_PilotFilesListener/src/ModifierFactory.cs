@@ -3,7 +3,7 @@ using Ascon.Pilot.DataModifier;
 
 namespace PilotFilesListener
 {
-    public class ModifierFactory: Ascon.Pilot.Transport.IModifierFactory
+    public class ModifierFactory: IModifierFactory
     {
         /// <summary>
         /// Every modifier is tagged with ChangesetDataSource.Pilot.

@@ -10,7 +10,7 @@ namespace PilotFilesListener.Operations
     /// </summary>
     public interface ILogOperationsManager
     {
-        IOperationBuilder CreateOperation(int creatorId, string filename, Guid ifcObjectId);
+        IOperationBuilder CreateOperation(int creatorId, string filename, Guid ifcObjectId, Guid operationId);
         object RequestCancelOperation(Guid id);
         IReadOnlyList<ServerOperation> GetRecentServerOperations(int limit, int offset = 0);
         bool IsOperationCancellationRequested(Guid operationId);

@@ -28,11 +28,11 @@ namespace PilotFilesListener.Operations
         /// The operation is stored as InQueue before the builder is returned, so it shows in the
         /// journal right away.
         /// </summary>
-        public IOperationBuilder CreateOperation(int creatorId, string filename, Guid ifcObjectId)
+        public IOperationBuilder CreateOperation(int creatorId, string filename, Guid ifcObjectId, Guid operationId)
         {
             var serverOperation = new ServerOperation
             {
-                Id = Guid.NewGuid(),
+                Id = operationId,
                 Kind = ServerOperationKind.NotFile,
                 Status = ServerOperationStatus.InQueue,
                 UserId = creatorId,

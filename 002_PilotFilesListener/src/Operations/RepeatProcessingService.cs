@@ -45,8 +45,9 @@ namespace PilotFilesListener.Operations
         private ChangeType GetChangeType(INObject sourceFile)
         {
             var relation = GetFirstNotDeletedRelation(sourceFile);
-            // Edit when some IFC_SOURCE relation still points to a live model; otherwise Create.
-            return relation.Id != Guid.Empty ? ChangeType.Edit : ChangeType.Create;
+            // Update when some IFC_SOURCE relation still points to a live model; otherwise Add, the
+            // change types that converters declare their rules with.
+            return relation.Id != Guid.Empty ? ChangeType.Update : ChangeType.Add;
         }
 
         private DRelation GetFirstNotDeletedRelation(INObject sourceFile)
@@ -60,7 +61,7 @@ namespace PilotFilesListener.Operations
             }
 
             // An empty relation stands for "none found", and GetChangeType reads its empty Id as
-            // Create.
+            // Add.
             return new DRelation();
         }
     }
