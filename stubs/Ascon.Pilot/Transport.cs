@@ -140,7 +140,7 @@ namespace Ascon.Pilot.BimConverters.Core
                     if (!_handlers.TryGetValue(call.Interface, out var entry))
                         throw new InvalidOperationException($"No handler for {call.Interface}");
                     var value = await CallUtility.InvokeAsync(entry.type, entry.handler, call);
-                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value));
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, new Newtonsoft.Json.Converters.StringEnumConverter()));
                 }
                 catch (Exception e)
                 {
