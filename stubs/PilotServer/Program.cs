@@ -21,7 +21,7 @@ namespace PilotServer
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
-            var store = new Store(Seed.Load(builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "database.json")));
+            var store = new Store(Seed.Load(builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "database.json")), app.Lifetime.ApplicationStopping);
             app.MapPost("/api/{method}", async (HttpContext context, string method) =>
             {
                 var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
@@ -94,9 +94,12 @@ namespace PilotServer
         private readonly Dictionary<string, Guid> _processors = new Dictionary<string, Guid>();
         private readonly Dictionary<Guid, Guid> _commandCallers = new Dictionary<Guid, Guid>();
 
-        public Store(Seed seed)
+        private readonly CancellationToken _stopping;
+
+        public Store(Seed seed, CancellationToken stopping)
         {
             _seed = seed;
+            _stopping = stopping;
             _objects = seed.Objects.ToDictionary(o => o.Id);
             foreach (var obj in seed.Objects.Where(o => _objects.ContainsKey(o.ParentId)))
                 _objects[obj.ParentId].Children.Add(new DChild { ObjectId = obj.Id, TypeId = obj.TypeId });
@@ -107,7 +110,7 @@ namespace PilotServer
             Session session;
             lock (_lock)
                 session = SignedIn(sessionId);
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(aborted);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(aborted, _stopping);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
             var events = new List<ServerEvent>();
             try
