@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Ascon.Pilot.BimConverters.Core;
 using Ascon.Pilot.BimConverters.Core.ExternalQueue.ExternalTask;
@@ -38,14 +39,22 @@ namespace PilotFilesListener.Tests
             public INObject GetObject(Guid id) => Objects.GetValueOrDefault(id);
             public INType GetType(string name) => _types.First(t => t.Name == name);
             public INType GetType(int id) => _types.FirstOrDefault(t => t.Id == id);
-            public void Apply(DChangeset changeset) => throw new NotSupportedException();
+            public void Apply(DChangeset changeset) => changeset.Changes.ForEach(c => Objects[c.New.Id] = c.New);
+
+            public DObject AddGlobal(params (string, string)[] attributes)
+            {
+                var global = Add(Guid.Empty, 2, attributes);
+                Objects.Remove(global.Id);
+                global.Id = Constants.SettingsObjectId;
+                return Objects[global.Id] = global;
+            }
         }
 
         private class Converter : ICadFarmConverter
         {
             public string Name => "settings";
             public bool IsActive { get; set; }
-            public IEnumerable<DRule> Rules => new DRule[0];
+            public IEnumerable<DRule> Rules => new[] { new DRule { Id = Guid.NewGuid(), ChangeType = ChangeType.Add, FileExtension = ".dwg" } };
             public IEnumerable<ConverterSettingDescriptor> Settings =>
                 new[] { "Level", "Scale", "Detail" }.Select(n => new ConverterSettingDescriptor { Name = n });
             public void Initialize() { }
@@ -57,10 +66,7 @@ namespace PilotFilesListener.Tests
         public void EachSettingComesFromModelPartThenCoordinationModelThenGlobal()
         {
             var backend = new Backend();
-            var global = backend.Add(Guid.Empty, 2, ("dwg_Level", "g1"), ("dwg_Scale", "g2"), ("dwg_Detail", "g3"));
-            backend.Objects.Remove(global.Id);
-            global.Id = Constants.SettingsObjectId;
-            backend.Objects[global.Id] = global;
+            backend.AddGlobal(("dwg_Level", "g1"), ("dwg_Scale", "g2"), ("dwg_Detail", "g3"));
             var project = backend.Add(Guid.Empty, 1);
             backend.Add(project.Id, 5, ("dwg_Scale", "c2"), ("dwg_Detail", "c3"));
             var folder = backend.Add(project.Id, 2);
@@ -78,6 +84,39 @@ namespace PilotFilesListener.Tests
             Assert.Equal("c2", settings.SettingsValues["Scale"]);
             Assert.Equal("m3", settings.SettingsValues["Detail"]);
             Assert.Equal(modelPart.Id, settings.SettingsSource);
+        }
+
+        [Fact]
+        public void ANewConverterDescriptorAddsItsSettingsAndKeepsTheValuesSet()
+        {
+            var backend = new Backend();
+            backend.AddGlobal(("dwg_Level", "g1")).Attributes["dwg_converter_config"] = "an older descriptor";
+
+            new ConverterSettingsProvider(backend).InitGlobalSettings(new Converter());
+
+            var global = backend.Objects[Constants.SettingsObjectId];
+            Assert.Contains("<Name>Scale</Name>", global.Attributes["dwg_converter_config"].StrValue);
+            Assert.Contains("g1", global.Attributes["dwg_Level"].StrValue);
+            Assert.Equal("", global.Attributes["dwg_Scale"].StrValue);
+        }
+
+        [Fact]
+        public void ActionsForOneObjectRunOnceEachAndOneAfterAnother()
+        {
+            var queue = new QueueByObject();
+            var id = Guid.NewGuid();
+            int running = 0, overlaps = 0, runs = 0;
+            const int count = 20000;
+            Parallel.For(0, count, _ => queue.Enqueue(id, () =>
+            {
+                if (Interlocked.Increment(ref running) > 1) Interlocked.Increment(ref overlaps);
+                Interlocked.Increment(ref runs);
+                Interlocked.Decrement(ref running);
+            }));
+
+            SpinWait.SpinUntil(() => Volatile.Read(ref runs) >= count, TimeSpan.FromSeconds(20));
+            Thread.Sleep(500);
+            Assert.Equal((count, 0), (runs, overlaps));
         }
 
         [Fact]

@@ -64,9 +64,12 @@ namespace CommandLineIfcConverter
                 process.Start();
                 // Blocks with no timeout until the tool exits.
                 process.WaitForExit();
-                // A nonzero exit code means failure; the output file is not deleted.
+                // A nonzero exit code means failure; a partly written output file is deleted.
                 if (process.ExitCode != 0)
+                {
+                    File.Delete(tempFile);
                     return null;
+                }
             }
             return tempFile;
         }

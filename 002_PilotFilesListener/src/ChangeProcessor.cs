@@ -95,8 +95,17 @@ namespace PilotFilesListener
                             var resultFileName = Path.ChangeExtension(file.Name, ".ifc");
                             _filesController.UploadNewFileVersion(resultPath, change.New, resultFileName);
 
-                            // Temporary files are removed only after a successful upload; a failed
-                            // delete must not turn a finished upload into an error.
+                            operation.ChangeStatus(ServerOperationStatus.UploadingResultCompleted);
+                        }
+                        catch (Exception e)
+                        {
+                            _logger.Error(e.Message, e);
+                            operation.SetErrorStatus(e);
+                        }
+                        finally
+                        {
+                            // Temporary files are removed after an upload, a cancel or a failure; a
+                            // failed delete must not turn a finished upload into an error.
                             try
                             {
                                 File.Delete(path);
@@ -106,18 +115,19 @@ namespace PilotFilesListener
                             {
                                 // ignored
                             }
-
-                            operation.ChangeStatus(ServerOperationStatus.UploadingResultCompleted);
-                        }
-                        catch (Exception e)
-                        {
-                            _logger.Error(e.Message, e);
-                            operation.SetErrorStatus(e);
                         }
                     }, exception =>
                         {
                             _logger.Error(exception.Message, exception);
                             operation.SetErrorStatus(exception);
+                            try
+                            {
+                                File.Delete(path);
+                            }
+                            catch
+                            {
+                                // ignored
+                            }
                         }
                         );
                 }

@@ -65,6 +65,10 @@ namespace PilotFilesListener
             catch (OperationCanceledException)
             {
             }
+            // A worker that was busy when Dispose ran finds the collection disposed.
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         public void Dispose()

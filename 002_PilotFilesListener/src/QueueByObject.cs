@@ -14,12 +14,17 @@ namespace PilotFilesListener
 
         public void Enqueue(Guid objId, Action action)
         {
-            var newTask = _queue.AddOrUpdate(objId, id => Task.Factory.StartNew(action),
-                (id, t) => t.ContinueWith(_ => { action(); }));
+            // The lock keeps AddOrUpdate from running a factory twice, which would start or chain
+            // the action twice.
+            lock (_queue)
+            {
+                var newTask = _queue.AddOrUpdate(objId, id => Task.Factory.StartNew(action),
+                    (id, t) => t.ContinueWith(_ => { action(); }));
 
-            // The entry is removed only while it still holds this task, so a task chained on later
-            // stays in the queue.
-            _ = newTask.ContinueWith(t => _queue.RemoveByKeyValue(objId, newTask));
+                // The entry is removed only while it still holds this task, so a task chained on
+                // later stays in the queue.
+                _ = newTask.ContinueWith(t => { lock (_queue) _queue.RemoveByKeyValue(objId, newTask); });
+            }
         }
     }
 }

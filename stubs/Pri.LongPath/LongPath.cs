@@ -12,5 +12,6 @@ namespace Pri.LongPath
     public static class File
     {
         public static System.IO.FileStream OpenRead(string path) => System.IO.File.OpenRead(path);
+        public static void Delete(string path) => System.IO.File.Delete(path);
     }
 }

@@ -24,10 +24,12 @@ namespace PilotFilesListener.Settings
 
             if (File.Exists(settingsPath))
             {
-                var reader = new StreamReader(settingsPath);
-                var settings = (ConnectionParams)serializer.Deserialize(reader);
-                reader.Close();
-                return settings;
+                using (var reader = new StreamReader(settingsPath))
+                {
+                    var settings = (ConnectionParams)serializer.Deserialize(reader);
+                    reader.Close();
+                    return settings;
+                }
             }
 
             return null;

@@ -219,8 +219,8 @@ namespace PilotFilesListener.Settings
 
         /// <summary>
         /// Writes the converter descriptor to "&lt;ext&gt;_converter_config" for each extension the
-        /// converter handles, plus an empty attribute for each setting. An unchanged descriptor is
-        /// skipped.
+        /// converter handles, plus an empty attribute for each setting not yet there. An unchanged
+        /// descriptor is skipped.
         /// </summary>
         public void InitGlobalSettings(ICadFarmConverter converter)
         {
@@ -253,9 +253,9 @@ namespace PilotFilesListener.Settings
                 // Если есть новые параметры конвертера, то добавляем их в глобальные настройки
                 foreach (var setting in converterSettings.Settings)
                 {
-                    // Setting these to empty also clears values already set in the global settings
-                    // whenever the descriptor changes.
-                    globalSettingsBuilder.SetAttribute(converterUsingFileExtension + "_" + setting.Name, string.Empty);
+                    // A value already set in the global settings is kept.
+                    if (!globalSettings.Attributes.ContainsKey(converterUsingFileExtension + "_" + setting.Name))
+                        globalSettingsBuilder.SetAttribute(converterUsingFileExtension + "_" + setting.Name, string.Empty);
                 }
 
                 modifier.Apply();

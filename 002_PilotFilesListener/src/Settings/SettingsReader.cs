@@ -14,10 +14,12 @@ namespace PilotFilesListener.Settings
 
             if (File.Exists(SpecialDirectoryProvider.CadFarmConnectorSettingsFilename))
             {
-                var reader = new StreamReader(SpecialDirectoryProvider.CadFarmConnectorSettingsFilename);
-                var settings = (ListenerSettings) serializer.Deserialize(reader);
-                reader.Close();
-                return settings;
+                using (var reader = new StreamReader(SpecialDirectoryProvider.CadFarmConnectorSettingsFilename))
+                {
+                    var settings = (ListenerSettings) serializer.Deserialize(reader);
+                    reader.Close();
+                    return settings;
+                }
             }
 
             return null;
