@@ -18,7 +18,7 @@ namespace PilotFilesListener.Operations
             // CreateDirectory leaves an existing folder as it is, so repeated calls for one
             // database reuse the same journal.dbp.
             var operationsLogDirectory = Directory.CreateDirectory(Path.Combine(SpecialDirectoryProvider.LogOperationsFolder, dDatabaseInfo.DatabaseId.ToString()));
-            var journalDatabaseFile = Path.Combine(operationsLogDirectory.FullName, "journal.dbp");
+            var journalDatabaseFile = Path.Combine(operationsLogDirectory.FullName, SpecialDirectoryProvider.DATABASE_OPERATIONS_NAME);
 
             var logOperationAdapter = new LogOperationAdapter(Logger.Instance, journalDatabaseFile);
             _disposables.Add(logOperationAdapter);
