@@ -32,19 +32,19 @@ namespace PilotFilesListener
 
         public string Download(INFile file, IOperationBuilder operation)
         {
-            string excelLoaderDirPath = Path.Combine(Ascon.Pilot.Common.SpecialDirectoryProvider.GetTempPath(), "Pilot-Bim");
-            string of = Path.Combine(excelLoaderDirPath, Path.ChangeExtension(file.Id.ToString(), Path.GetExtension(file.Name)));
-            if (File.Exists(of))
-                File.Delete(of);
-            if (!Directory.Exists(excelLoaderDirPath))
-                Directory.CreateDirectory(excelLoaderDirPath);
+            string downloadDirPath = Path.Combine(Ascon.Pilot.Common.SpecialDirectoryProvider.GetTempPath(), "Pilot-Bim");
+            string downloadedFilePath = Path.Combine(downloadDirPath, Path.ChangeExtension(file.Id.ToString(), Path.GetExtension(file.Name)));
+            if (File.Exists(downloadedFilePath))
+                File.Delete(downloadedFilePath);
+            if (!Directory.Exists(downloadDirPath))
+                Directory.CreateDirectory(downloadDirPath);
 
             // File.OpenWrite does not truncate an existing file, so the delete above is what keeps
             // stale bytes from trailing the new content.
-            using (BinaryWriter sw = new BinaryWriter(File.OpenWrite(of)))
+            using (BinaryWriter writer = new BinaryWriter(File.OpenWrite(downloadedFilePath)))
             {
                 long startPosition = _fileArchive.GetFilePosition(file.Id);
-                Int64 sizeLeft = file.Size;
+                long sizeLeft = file.Size;
                 // A zero-size file skips the loop, so an empty file is created and no progress is
                 // reported.
                 while (sizeLeft > 0)
@@ -56,16 +56,16 @@ namespace PilotFilesListener
                     // The offset is the archive position of the file plus the bytes already
                     // written, so chunks are read in order with no gaps.
                     var chunk = _fileArchive.GetFileChunk(file.Id, startPosition + file.Size - sizeLeft, bytesCount);
-                    sw.Write(chunk);
+                    writer.Write(chunk);
                     sizeLeft -= bytesCount;
                     // Percent of bytes written, rounded; after the first chunk of the example
                     // above this is 42.
-                    int percent = (int)(Math.Round(100 * (file.Size - sizeLeft) / (double)file.Size));
+                    int percent = (int)Math.Round(100 * (file.Size - sizeLeft) / (double)file.Size);
                     operation.ChangeProgress(ServerOperationStatus.Downloading, percent);
                 }
 
-                sw.Close();
-                return of;
+                writer.Close();
+                return downloadedFilePath;
             }
         }
 

@@ -21,7 +21,7 @@ namespace PilotFilesListener.Commands
 
         public GlobalSettings(IBackend backend)
         {
-            this._apiBackend = backend;
+            _apiBackend = backend;
             // Runs in the constructor so the settings object exists before any Get or Register
             // call.
             InitGlobalSettings();
@@ -32,8 +32,8 @@ namespace PilotFilesListener.Commands
             var settingsObject = _apiBackend.GetObject(BimGlobalSettings.SettingsObjectId);
             // The attribute name is the prefix plus the extension exactly as given, so pass it
             // without a leading dot. A missing attribute returns null.
-            return settingsObject.Attributes.TryGetValue(BimGlobalSettings.FileSettingsAttributePrefix + fileExtension, out var settingsFileExtensionObjectIdString)
-                ? (string)settingsFileExtensionObjectIdString
+            return settingsObject.Attributes.TryGetValue(BimGlobalSettings.FileSettingsAttributePrefix + fileExtension, out var commandProcessorName)
+                ? (string)commandProcessorName
                 : null;
         }
 
@@ -55,8 +55,8 @@ namespace PilotFilesListener.Commands
                 return;
 
             var modifier = new Modifier(_apiBackend);
-            var bimSettinsType = _apiBackend.GetType("bim_settings");
-            modifier.CreateObject(BimGlobalSettings.SettingsObjectId, Guid.Empty, bimSettinsType.Id);
+            var bimSettingsType = _apiBackend.GetType("bim_settings");
+            modifier.CreateObject(BimGlobalSettings.SettingsObjectId, Guid.Empty, bimSettingsType.Id);
             modifier.Apply();
         }
     }

@@ -19,9 +19,9 @@ namespace PilotFilesListener.ExternalTasks
     {
         private readonly CadFarmQueueListener _cadFarmQueueListener;
 
-        public ExternalTasksListenersContainer(IRepeatProcessingService repeatProcessingService, ICadFarmOperationManager carFarmManager)
+        public ExternalTasksListenersContainer(IRepeatProcessingService repeatProcessingService, ICadFarmOperationManager cadFarmManager)
         {
-            _cadFarmQueueListener = new CadFarmQueueListener(repeatProcessingService, carFarmManager);
+            _cadFarmQueueListener = new CadFarmQueueListener(repeatProcessingService, cadFarmManager);
         }
 
         /// <summary>

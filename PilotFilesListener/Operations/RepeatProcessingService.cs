@@ -13,13 +13,13 @@ namespace PilotFilesListener.Operations
     internal class RepeatProcessingService : IRepeatProcessingService
     {
         private readonly IEnumerable<ICadFarmConverter> _supportedConverters;
-        private readonly IChangeProcessor _changeProcess;
+        private readonly IChangeProcessor _changeProcessor;
         private readonly IBackend _apiBackend;
 
-        public RepeatProcessingService(IEnumerable<ICadFarmConverter> supportedConverters, IChangeProcessor changeProcess, IBackend backend)
+        public RepeatProcessingService(IEnumerable<ICadFarmConverter> supportedConverters, IChangeProcessor changeProcessor, IBackend backend)
         {
             _supportedConverters = supportedConverters;
-            _changeProcess = changeProcess;
+            _changeProcessor = changeProcessor;
             _apiBackend = backend;
         }
 
@@ -36,7 +36,7 @@ namespace PilotFilesListener.Operations
             DRule newRule = _supportedConverters.SelectMany(c => c.Rules)
                 .FirstOrDefault(r => r.FileExtension == Path.GetExtension(ifcObject.Attributes["$Title"].StrValue) && r.ChangeType == GetChangeType(ifcObject));
 
-            _changeProcess.Process(change, newRule, taskId);
+            _changeProcessor.Process(change, newRule, taskId);
             return Task.CompletedTask;
         }
 
