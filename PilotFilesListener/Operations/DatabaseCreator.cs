@@ -36,8 +36,8 @@ namespace PilotFilesListener.Operations
 
         public void CreateDatabase(string filename)
         {
-            var connection = new DatabaseConnector();
-            using (var sqLiteConnection = connection.Connect(filename))
+            var connector = new DatabaseConnector();
+            using (var sqLiteConnection = connector.Connect(filename))
             {
                 // Any existing table counts as a schema, so an existing file gets only the upgrade
                 // step.
@@ -81,7 +81,7 @@ namespace PilotFilesListener.Operations
             {
                 while (scripts.ContainsKey(currentDbVersion))
                 {
-                    Logger.Info($"Запущен скрипт обновления базы " + journalConnection.DataSource + " до версии " + currentDbVersion.ToString(CultureInfo.InvariantCulture));
+                    Logger.Info("Запущен скрипт обновления базы " + journalConnection.DataSource + " до версии " + currentDbVersion.ToString(CultureInfo.InvariantCulture));
 
                     try
                     {
@@ -90,11 +90,11 @@ namespace PilotFilesListener.Operations
                         script.UpdatePragma(journalConnection);
 
                         currentDbVersion = DatabaseVersion(journalConnection);
-                        Logger.Info($"База " + journalConnection.DataSource + " успешно обновлена до версии " + currentDbVersion.ToString(CultureInfo.InvariantCulture));
+                        Logger.Info("База " + journalConnection.DataSource + " успешно обновлена до версии " + currentDbVersion.ToString(CultureInfo.InvariantCulture));
                     }
                     catch (Exception error)
                     {
-                        Logger.Fatal($"При обновлении базы " + journalConnection.DataSource + " до версии " + currentDbVersion.ToString(CultureInfo.InvariantCulture) + " произошла ошибка.", error);
+                        Logger.Fatal("При обновлении базы " + journalConnection.DataSource + " до версии " + currentDbVersion.ToString(CultureInfo.InvariantCulture) + " произошла ошибка.", error);
                         // Rethrows so the caller cannot go on with a half-upgraded journal.
                         throw;
                     }
@@ -108,20 +108,17 @@ namespace PilotFilesListener.Operations
         {
             using (var command = new SQLiteCommand("PRAGMA user_version", connection))
             {
-                var result = command.ExecuteScalar();
-                return (long)result;
+                return (long)command.ExecuteScalar();
             }
         }
 
         [SuppressMessage("Minor Code Smell", "S2325:Methods and properties that don't access instance data should be static", Justification = "Будет дорабатываться при реализации обновления журнала работы конвертера")]
         private static Dictionary<long, DatabaseUpdateScript> GetUpdateJournalSchema()
         {
-            var scripts = new Dictionary<long, DatabaseUpdateScript>
+            return new Dictionary<long, DatabaseUpdateScript>
             {
                 { 0, new SJ20201013() }
             };
-
-            return scripts;
         }
     }
 }

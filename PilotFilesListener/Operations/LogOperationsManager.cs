@@ -87,7 +87,7 @@ namespace PilotFilesListener.Operations
                 .Where(value => !value.IsCompleteStatus())
                 .ToArray();
 
-            foreach (var cadOperation in _reader.GetOperationsByStatus(statuses.ToArray()))
+            foreach (var cadOperation in _reader.GetOperationsByStatus(statuses))
             {
                 cadOperation.Status = ServerOperationStatus.NotProcessed;
                 _adapter.UpdateServerOperation(cadOperation);

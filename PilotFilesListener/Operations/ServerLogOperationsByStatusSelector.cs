@@ -42,8 +42,7 @@ namespace PilotFilesListener.Operations
                 var result = new List<ServerOperation>();
                 while (reader.Read())
                 {
-                    var operation = ServerOperationSelector.Read(reader);
-                    result.Add(operation);
+                    result.Add(ServerOperationSelector.Read(reader));
                 }
 
                 return result;

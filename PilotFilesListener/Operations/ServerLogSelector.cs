@@ -45,8 +45,7 @@ namespace PilotFilesListener.Operations
                 var result = new List<ServerOperation>();
                 while (reader.Read())
                 {
-                    var serverOperation = ServerOperationSelector.Read(reader);
-                    result.Add(serverOperation);
+                    result.Add(ServerOperationSelector.Read(reader));
                 }
                 return result;
             }

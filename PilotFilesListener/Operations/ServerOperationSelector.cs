@@ -44,7 +44,7 @@ namespace PilotFilesListener.Operations
         /// </summary>
         public static ServerOperation Read(SQLiteDataReader reader)
         {
-            var serverOperation = new ServerOperation
+            return new ServerOperation
             {
                 Id = (Guid)reader["id"],
                 Status = (ServerOperationStatus)Convert.ToInt32(reader["status_code"]),
@@ -56,9 +56,7 @@ namespace PilotFilesListener.Operations
                 ProgressValue = Convert.ToInt32(reader["progress_value"]),
                 Error = reader["error"].ToString(),
                 SettingsSource = reader.IsDBNull(reader.GetOrdinal("settings_source")) ? Guid.Empty : (Guid)reader["settings_source"]
-
             };
-            return serverOperation;
         }
     }
 }

@@ -240,8 +240,8 @@ namespace PilotFilesListener.Settings
                 };
                 var settingsString = _settingsSerializer.Serialize(converterSettings);
 
-                if ((globalSettings.Attributes.ContainsKey(configSettingsKey)
-                    && globalSettings.Attributes[configSettingsKey].StrValue == settingsString))
+                if (globalSettings.Attributes.ContainsKey(configSettingsKey)
+                    && globalSettings.Attributes[configSettingsKey].StrValue == settingsString)
                 {
                     continue;
                 }
